@@ -116,7 +116,7 @@ namespace DevExpress.EasyTest.TestExecutor {
             }
             return new FileLogger(directoryName);
         }
-        private static void ReRunFailedTest(TestExecutor testExecutor, string scriptsPath, LogTest logTest) {
+        private static void ReRunFailedTest(Framework.TestExecutor testExecutor, string scriptsPath, LogTest logTest) {
             try {
                 // The test file is searched only directly in scriptsPath, and the first match is
                 // taken. If nothing matches, the exception is logged and this test is skipped.
@@ -127,7 +127,7 @@ namespace DevExpress.EasyTest.TestExecutor {
                 Logger.Instance.Exception(ex);
             }
         }
-        private static void RunTests(TestExecutor testExecutor, string scriptsPath) {
+        private static void RunTests(Framework.TestExecutor testExecutor, string scriptsPath) {
             try {
                 if(File.Exists(scriptsPath)) {
                     testExecutor.RunTest(scriptsPath, null);
@@ -180,7 +180,7 @@ namespace DevExpress.EasyTest.TestExecutor {
                 // from the first message.
                 Logger.Instance.Init(Environment.CurrentManagedThreadId);
                 if(File.Exists(path) || Directory.Exists(path)) {
-                    TestExecutor testExecutor = new TestExecutor(options);
+                    Framework.TestExecutor testExecutor = new Framework.TestExecutor(options);
                     if(commandParser.IsDebug) {
                         startDebugLine = commandParser.StartDebugLine;
                         testExecutor.IsDebugging = true;

@@ -1,0 +1,8 @@
+#Application DemoWin
+; Fills the form, then checks it.
+*FillForm
+    Name = [UserName]
+    City = Paris
+*CheckFieldValues
+    Name = Sam
+    City = Paris

@@ -1,0 +1,4 @@
+#Application DemoWin
+*FillForm
+    Name = [UserName]
+#IncludeFile CheckName.inc
