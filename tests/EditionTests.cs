@@ -34,6 +34,8 @@ namespace TestExecutor.Tests {
         static (int Code, string Output) Run(string edition, string workingDirectory, string input, params string[] args) {
             string program = Path.Combine(Root, edition);
             ProcessStartInfo info = new ProcessStartInfo(program.EndsWith(".exe") ? "mono" : "dotnet") { WorkingDirectory = workingDirectory, RedirectStandardInput = true, RedirectStandardOutput = true };
+            // Mono binds kernel32.dll to its own runtime, so the stand-in is preloaded, as the README starts it.
+            info.Environment["LD_PRELOAD"] = Path.Combine(Root, "bin/net48/kernel32.dll");
             foreach(string arg in new[] { program }.Concat(args)) {
                 info.ArgumentList.Add(arg);
             }
@@ -121,6 +123,13 @@ namespace TestExecutor.Tests {
             run = Run(edition, folder, "", folder, "-r:0");
             Assert.Contains("Failed tests count : 1", run.Output);
             Assert.DoesNotContain("Rerun", run.Output);
+        }
+        [Theory, InlineData(Mono), InlineData(Net)]
+        public void DebugPausesFromStartLineOfRootScript(string edition) {
+            string folder = Folder("Config.xml", Config, "debug.ets", "#Application Win\n*FillForm\n  A = x\n#IncludeFile part.inc\n", "part.inc", "*CheckFieldValues\n  A = x\n");
+            var run = Run(edition, folder, "\n\n", Path.Combine(folder, "debug.ets"), "-d:4");
+            Assert.Equal(0, run.Code);
+            Assert.StartsWith("Press <Enter> to start test\n*CheckFieldValues\n  A = x\nPress <Enter> to process command\ndebug (Win): Passed", run.Output.Replace("\r", ""));
         }
         [Fact]
         public void TraceFileHoldsExecutedCommands() {
